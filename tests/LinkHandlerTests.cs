@@ -1,0 +1,67 @@
+// The tests run one at a time (one class): they read the output folder.
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Velrinia.Application.DownloadAcceleratorManager.Tests
+{
+	public class LinkHandlerTests
+	{
+		private static String[] linksFiles()
+		{
+			Directory.CreateDirectory(LinkHandler.OUTPUT_DIR_PATH);
+			return Directory.GetFiles(LinkHandler.OUTPUT_DIR_PATH, "dam*.in");
+		}
+
+		/// <summary>
+		/// Makes the call with a timer that closes any message box it shows, and gives the box's title.
+		/// </summary>
+		private static Boolean call(Func<LinkHandler, Boolean> handOn, out String messageBoxTitle)
+		{
+			String title = null;
+			Timer timer = new Timer();
+			timer.Interval = 200;
+			timer.Tick += delegate
+			{
+				foreach (Form form in System.Windows.Forms.Application.OpenForms.Cast<Form>().ToArray())
+				{
+					title = form.Text;
+					form.Close();
+				}
+			};
+			timer.Start();
+			Boolean result = handOn(new LinkHandler());
+			timer.Stop();
+			messageBoxTitle = title;
+			return result;
+		}
+
+		/// <summary>
+		/// Makes the call, which must return true with no message box, and gives each links file it wrote.
+		/// </summary>
+		private static String[] linksWritten(Func<LinkHandler, Boolean> handOn)
+		{
+			String[] before = linksFiles();
+			String title;
+			Assert.True(call(handOn, out title));
+			Assert.Null(title);
+			return linksFiles().Except(before).Select(File.ReadAllText).ToArray();
+		}
+
+		[Fact]
+		public void handleLinkWritesOneRecordOfTypeZero()
+		{
+			String[] written = linksWritten(h => h.handleLink("http://site/a.zip", "Line one\r\nline two", "http://site/", "id=7"));
+			Assert.Equal(new String[]{"0\r\nUrl=http://site/a.zip\r\nInfo=Line one line two\r\nReferer=http://site/\r\nCookie=id=7\r\n\r\n"}, written);
+		}
+
+		[Fact]
+		public void handleLinkForMediaGrabberAddsSizeAndExtAndLeavesOutEmptyFields()
+		{
+			String[] written = linksWritten(h => h.handleLinkForMediaGrabber("http://site/v.mp4", "", "http://site/", null, "1024", "mp4"));
+			Assert.Equal(new String[]{"0\r\nUrl=http://site/v.mp4\r\nReferer=http://site/\r\nSize=1024\r\nExt=mp4\r\n\r\n"}, written);
+		}
+	}
+}
