@@ -3,6 +3,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using Velrinia.Application.DownloadAcceleratorManager.Stubs;
 
 namespace Velrinia.Application.DownloadAcceleratorManager.Example
 {
@@ -17,6 +18,8 @@ namespace Velrinia.Application.DownloadAcceleratorManager.Example
 			Object[] parameters = values;
 			if (declared.Length == 1 && declared[0].ParameterType == typeof(String[]))
 				parameters = new Object[]{values};
+			else if (declared.Length == 1 && declared[0].ParameterType == typeof(Object))
+				parameters = new Object[]{ScriptArray.create(values)};
 			Object result = method.Invoke(handler, parameters);
 			Console.WriteLine(result);
 			return true.Equals(result) ? 0 : 1;

@@ -3,12 +3,15 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Velrinia.Application.DownloadAcceleratorManager.Stubs;
 using Xunit;
 
 namespace Velrinia.Application.DownloadAcceleratorManager.Tests
 {
 	public class LinkHandlerTests
 	{
+		private const String PAGE_LINKS = "1\r\nReferer=http://site/\r\nCookie=id=7\r\n\r\nUrl=http://site/a.zip\r\nInfo=A\r\n\r\nUrl=http://site/b.zip\r\nInfo=B\r\n\r\n";
+
 		private static String[] linksFiles()
 		{
 			Directory.CreateDirectory(LinkHandler.OUTPUT_DIR_PATH);
@@ -50,6 +53,13 @@ namespace Velrinia.Application.DownloadAcceleratorManager.Tests
 			return linksFiles().Except(before).Select(File.ReadAllText).ToArray();
 		}
 
+		private static void assertFailsWithMessageBox(Func<LinkHandler, Boolean> handOn)
+		{
+			String title;
+			Assert.False(call(handOn, out title));
+			Assert.Equal("DAM", title);
+		}
+
 		[Fact]
 		public void handleLinkWritesOneRecordOfTypeZero()
 		{
@@ -62,6 +72,32 @@ namespace Velrinia.Application.DownloadAcceleratorManager.Tests
 		{
 			String[] written = linksWritten(h => h.handleLinkForMediaGrabber("http://site/v.mp4", "", "http://site/", null, "1024", "mp4"));
 			Assert.Equal(new String[]{"0\r\nUrl=http://site/v.mp4\r\nReferer=http://site/\r\nSize=1024\r\nExt=mp4\r\n\r\n"}, written);
+		}
+
+		[Fact]
+		public void handleLinksReadsScriptArray()
+		{
+			Object array = ScriptArray.create(new String[]{"http://site/", "id=7", "http://site/a.zip", "A", "http://site/b.zip", "B"});
+			Assert.Equal(new String[]{PAGE_LINKS}, linksWritten(h => h.handleLinks(array)));
+		}
+
+		[Fact]
+		public void handleLinksStringSplitsCrLfLines()
+		{
+			String lines = "http://site/\r\nid=7\r\nhttp://site/a.zip\r\nA\r\nhttp://site/b.zip\r\nB";
+			Assert.Equal(new String[]{PAGE_LINKS}, linksWritten(h => h.handleLinksString(lines)));
+		}
+
+		[Fact]
+		public void handleLinksStringArrayWithOddCountFails()
+		{
+			assertFailsWithMessageBox(h => h.handleLinksStringArray(new String[]{"http://site/", "id=7", "http://site/a.zip", "A", "http://site/b.zip"}));
+		}
+
+		[Fact]
+		public void handleLinksStringArrayWithThreeElementsWritesNoFileYetStartsManager()
+		{
+			Assert.Empty(linksWritten(h => h.handleLinksStringArray(new String[]{"http://site/", "id=7", "http://site/a.zip"})));
 		}
 	}
 }
