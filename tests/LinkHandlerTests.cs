@@ -1,8 +1,9 @@
-// The tests run one at a time (one class): they read the output folder.
+// The tests run one at a time (one class): they read the output folder and change the registry entry.
 using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Velrinia.Application.DownloadAcceleratorManager.Stubs;
 using Xunit;
 
@@ -98,6 +99,55 @@ namespace Velrinia.Application.DownloadAcceleratorManager.Tests
 		public void handleLinksStringArrayWithThreeElementsWritesNoFileYetStartsManager()
 		{
 			Assert.Empty(linksWritten(h => h.handleLinksStringArray(new String[]{"http://site/", "id=7", "http://site/a.zip"})));
+		}
+
+		[Fact]
+		public void mediaGrabberLinksWriteGroupsOfSix()
+		{
+			String[] written = linksWritten(h => h.handleLinksStringArrayForMediaGrabber(new String[]{
+				"http://site/a.mp4", "A", "http://site/", "id=7", "10", "mp4",
+				"http://site/b.flv", "B", "http://site/", "id=8", "20", "flv"}));
+			Assert.Equal(new String[]{"2\r\nUrl=http://site/a.mp4\r\nInfo=A\r\nReferer=http://site/\r\nCookie=id=7\r\nSize=10\r\nExt=mp4\r\n\r\n"
+				+ "Url=http://site/b.flv\r\nInfo=B\r\nReferer=http://site/\r\nCookie=id=8\r\nSize=20\r\nExt=flv\r\n\r\n"}, written);
+		}
+
+		[Fact]
+		public void mediaGrabberLinksWithPartialGroupFail()
+		{
+			assertFailsWithMessageBox(h => h.handleLinksStringArrayForMediaGrabber(new String[]{
+				"http://site/a.mp4", "A", "http://site/", "id=7", "10", "mp4", "http://site/b.flv"}));
+		}
+
+		[Fact]
+		public void runMediaGrabberStartsIt()
+		{
+			Assert.Empty(linksWritten(h => h.runMediaGrabber()));
+		}
+
+		[Fact]
+		public void programFolderComesFromRegistry()
+		{
+			String folder = LinkHandler.getProgramFolderPath();
+			Assert.True(File.Exists(Path.Combine(folder, "mgrabber.exe")));
+			Assert.Equal(folder + "\\daman.exe", LinkHandler.getProgramExecutablePath());
+		}
+
+		[Fact]
+		public void programFolderWithoutRegistryEntryIsHandlersOwn()
+		{
+			RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Velrinia\\Download Accelerator Manager", true);
+			Object programFolder = key.GetValue("programFolder");
+			key.DeleteValue("programFolder");
+			try
+			{
+				String expected = Path.GetDirectoryName(new Uri(typeof(LinkHandler).Assembly.CodeBase).LocalPath).TrimStart('/').Replace('/', '\\') + "\\";
+				Assert.Equal(expected, LinkHandler.getProgramFolderPath());
+			}
+			finally
+			{
+				key.SetValue("programFolder", programFolder);
+				key.Close();
+			}
 		}
 	}
 }
