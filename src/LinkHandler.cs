@@ -110,7 +110,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			// CreateDirectory does nothing if the folder exists, so this is safe to repeat on
 			// every call.
 			Directory.CreateDirectory(OUTPUT_DIR_PATH);
-			Random rand = new Random();
+			Random rand = new Random(Guid.NewGuid().GetHashCode());
 			// The name is random rather than unique; two calls can pick the same number, and
 			// cleanToWrite plus FileMode.Create then overwrite the older file.
 			int fileNum = rand.Next(0, int.MaxValue);
