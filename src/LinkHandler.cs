@@ -130,9 +130,9 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 		{
 			// The type is written as its numeric value, e.g. MultipleFromMediaGrabber gives
 			// "2\r\n".
-			String myData = (byte)type + "\r\n";
-			Byte[] tmpArr = toByteArray(myData);
-			output.Write(tmpArr, 0, tmpArr.Length);
+			String typeLine = (byte)type + "\r\n";
+			Byte[] typeToArr = toByteArray(typeLine);
+			output.Write(typeToArr, 0, typeToArr.Length);
 		}
 
 		private static void writeLink(FileStream output, String url, String info, String referer, String cookie)
@@ -308,8 +308,8 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			{
 				// The script array is read through IDispatch: its count from the named property,
 				// then each element by its index as a property name.
-				Object[] oA = DispatchHelpers.getObjectArrayFrom__COMObjectArray(o, numElementPropertyName);
-				return handleLinksHelper(oA);
+				Object[] links = DispatchHelpers.getObjectArrayFrom__COMObjectArray(o, numElementPropertyName);
+				return handleLinksHelper(links);
 			}
 			catch (Exception ex)
 			{
@@ -350,11 +350,11 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 			// A zero count yields an empty array, which handleLinksHelper treats like too few
 			// links.
 			Int32 count = Convert.ToInt32(getPropertyValue(comObject, numElementPropertyName));
-			Object[] tmp = new object[count];
+			Object[] elements = new object[count];
 			for (int i=0; i<count; i++)
-				tmp[i] = getPropertyValue(comObject, i.ToString());
+				elements[i] = getPropertyValue(comObject, i.ToString());
 
-			return tmp;
+			return elements;
 		}
 
 		internal static Object getPropertyValue(Object dispObject, String property)
