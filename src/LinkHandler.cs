@@ -359,14 +359,12 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 
 		internal static Object getPropertyValue(Object dispObject, String property)
 		{
-			Object result = null;
             Type type = dispObject.GetType();
-			result = type.InvokeMember(property,
+			return type.InvokeMember(property,
 				BindingFlags.GetProperty,
 				null,
 				dispObject,
 				null);
-			return result;
 		}
 	}
 }
