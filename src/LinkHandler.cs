@@ -247,7 +247,7 @@ namespace Velrinia.Application.DownloadAcceleratorManager
 				String file = preOutput();
 				cleanToWrite(file);
 
-				// With four or fewer elements no file is written, yet the download is still
+				// With three or fewer elements no file is written, yet the download is still
 				// started on a path that cleanToWrite has just removed.
 				if (links != null && links.Length > 3)
 				{
